@@ -1,0 +1,42 @@
+using System.Linq;
+using HarmonyLib;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.Core;
+using TaleWorlds.MountAndBlade;
+using Xunit;
+
+namespace Tests
+{
+    public class ModuleTests
+    {
+        private class CustomBattle : GameType
+        {
+        }
+
+        [Fact]
+        public void LoadingTheModulePatchesElevenGameMethods()
+        {
+            GameHost.LoadModule(Play.ModuleFolder);
+
+            var patched = Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains("BetterPlayerKingdom")).ToList();
+            Assert.Equal(11, patched.Count);
+            Assert.Contains(patched, m => m.Name == "OnDeclarePeace");
+            Assert.Contains(patched, m => m.Name == "ConsiderDefection");
+            Assert.Single(GameHost.SubModules);
+        }
+
+        [Fact]
+        public void CampaignStartAddsTheBehavioursAndTheRoyalGuardOptions()
+        {
+            Play.Start();
+
+            Assert.Equal(new[] { "CustomKnightsBehavior", "IndependentClansBehavior" }, GameHost.GameStarter.CampaignBehaviors.Select(b => b.GetType().Name));
+            Assert.Equal("Change Royal Guard Template and Promote Guards", Play.Option("town_keep").Text);
+            Assert.Equal("Change Royal Guard Template and Promote Guards", Play.Option("castle").Text);
+
+            GameHost.StartGame(new CustomBattle());
+
+            Assert.Empty(GameHost.GameStarter.CampaignBehaviors);
+        }
+    }
+}
