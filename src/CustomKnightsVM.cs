@@ -966,9 +966,9 @@ namespace BetterPlayerKingdom
             // The count is read from the left roster, which holds the soldiers chosen for
             // promotion.
             int mann = leftMemberRoster.TotalManCount;
-            // PartyGoldChangeAmount is compared to the hero's gold as it stands. If it is larger,
-            // the promotion is refused and nothing is added.
-            if (partyScreenLogic.CurrentData.PartyGoldChangeAmount > Hero.MainHero.Gold)
+            // PartyGoldChangeAmount falls by 1000 for each man promoted, so the cost is its opposite.
+            // If the cost is more than the hero's gold, the promotion is refused and nothing is added.
+            if (-partyScreenLogic.CurrentData.PartyGoldChangeAmount > Hero.MainHero.Gold)
             {
                 InformationManager.DisplayMessage(new InformationMessage("Not enought gold"));
                 return false;

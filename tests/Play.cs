@@ -86,6 +86,16 @@ namespace Tests
             InformationManager.AnswerMultiSelection(choices.Select(c => elements.First(c)).ToList());
         }
 
+        /// <summary>Picks the sets, then on the next tick the item, then ticks again for it to go in.</summary>
+        public static void ChangeGear(string command, string itemTitle, params int[] sets)
+        {
+            Click(command);
+            Select(sets.Select(set => (Func<InquiryElement, bool>)(e => (int)e.Identifier == set)).ToArray());
+            GameHost.Tick();
+            Select(e => e.Title == itemTitle);
+            GameHost.Tick();
+        }
+
         public static object CallGame(object target, string method, params object[] args) =>
             target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(target, args);
     }

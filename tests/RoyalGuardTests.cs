@@ -31,16 +31,6 @@ namespace Tests
             }
         }
 
-        /// <summary>Picks the sets, then on the next tick the item, then ticks again for it to go in.</summary>
-        private static void ChangeGear(string command, string itemTitle, params int[] sets)
-        {
-            Play.Click(command);
-            Play.Select(sets.Select(set => (Func<InquiryElement, bool>)(e => (int)e.Identifier == set)).ToArray());
-            GameHost.Tick();
-            Play.Select(e => e.Title == itemTitle);
-            GameHost.Tick();
-        }
-
         private static ItemObject[] SlotOfSets(EquipmentIndex slot) => Guard.AllEquipments.Where(e => !e.IsCivilian).Select(e => e[slot].Item).ToArray();
 
         [Fact]
@@ -168,7 +158,7 @@ namespace Tests
         {
             Play.Start();
             Play.OpenEditor();
-            ChangeGear("ChangeHelmet", "Empty", 0, 1, 2, 3);
+            Play.ChangeGear("ChangeHelmet", "Empty", 0, 1, 2, 3);
 
             Play.Click("ChangeHelmet");
             var sets = Play.Inquiry<MultiSelectionInquiryData>();
@@ -204,7 +194,7 @@ namespace Tests
             Assert.Contains("{=s31DnnAf}Damage : 5\n", items[2].Hint);
             InformationManager.HideInquiry();
 
-            ChangeGear("ChangeMount", "Riding Horse", 0);
+            Play.ChangeGear("ChangeMount", "Riding Horse", 0);
             Play.Click("ChangeMount");
             Play.Select(e => (int)e.Identifier == 1);
             GameHost.Tick();
@@ -238,16 +228,16 @@ namespace Tests
             Play.OpenEditor();
             foreach (var slot in new[] { "ChangeWep1", "ChangeWep2", "ChangeWep3", "ChangeWep4", "ChangeMount" })
             {
-                ChangeGear(slot, "Empty", 0);
+                Play.ChangeGear(slot, "Empty", 0);
             }
             Assert.Equal((FormationClass.Infantry, 0), (Guard.DefaultFormationClass, Guard.DefaultFormationGroup));
 
-            ChangeGear("ChangeWep3", "Light Crossbow", 0);
+            Play.ChangeGear("ChangeWep3", "Light Crossbow", 0);
             Assert.Equal((FormationClass.Ranged, 1), (Guard.DefaultFormationClass, Guard.DefaultFormationGroup));
-            ChangeGear("ChangeMount", "Riding Horse", 0);
+            Play.ChangeGear("ChangeMount", "Riding Horse", 0);
             Assert.Equal((FormationClass.HorseArcher, 3), (Guard.DefaultFormationClass, Guard.DefaultFormationGroup));
-            ChangeGear("ChangeWep3", "Hunting Bow", 1);
-            ChangeGear("ChangeWep3", "Empty", 0);
+            Play.ChangeGear("ChangeWep3", "Hunting Bow", 1);
+            Play.ChangeGear("ChangeWep3", "Empty", 0);
             Assert.Equal((FormationClass.Cavalry, 2), (Guard.DefaultFormationClass, Guard.DefaultFormationGroup));
             Play.Click("Close");
         }
