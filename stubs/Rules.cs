@@ -149,7 +149,7 @@ namespace TaleWorlds.CampaignSystem.SandBox.GameComponents
     {
         /// <summary>Ten influence for each support point the popular option leads by.</summary>
         public int GetInfluenceRequiredToOverrideKingdomDecision(DecisionOutcome popularOption, DecisionOutcome overridingOption, KingdomDecision decision) =>
-            10 * (int)Math.Max(0f, popularOption.TotalSupportPoints - overridingOption.TotalSupportPoints);
+            (int)(10f * Math.Max(0f, popularOption.TotalSupportPoints - overridingOption.TotalSupportPoints));
     }
 }
 
