@@ -86,8 +86,6 @@ namespace TaleWorlds.CampaignSystem
 
         public double ToDays => _days;
 
-        public static CampaignTime Now => new CampaignTime(Campaign.Current.Days);
-
         public static CampaignTime Years(float years) => new CampaignTime(years * 365.0);
 
         public static CampaignTime DaysFromNow(float days) => new CampaignTime(Campaign.Current.Days + days);
@@ -352,12 +350,11 @@ namespace TaleWorlds.CampaignSystem
 
     public class PolicyObject : MBObjectBase
     {
-        public TextObject Name { get; set; }
     }
 
     public static class DefaultPolicies
     {
-        public static PolicyObject RoyalGuard { get; } = new PolicyObject { StringId = "policy_royal_guard", Name = new TextObject("Royal Guard") };
+        public static PolicyObject RoyalGuard { get; } = new PolicyObject { StringId = "policy_royal_guard" };
     }
 
     public class Kingdom : MBObjectBase, IFaction
@@ -475,8 +472,6 @@ namespace TaleWorlds.CampaignSystem
         public static TroopRoster CreateDummyTroopRoster() => new TroopRoster();
 
         public int TotalManCount => _counts.Values.Sum();
-
-        public List<CharacterObject> Troops => _troops.ToList();
 
         public int GetTroopCount(CharacterObject troop) => _counts.TryGetValue(troop, out var count) ? count : 0;
 
@@ -615,11 +610,6 @@ namespace TaleWorlds.CampaignSystem.GameMenus
         public enum LeaveType
         {
             Default,
-            Mission,
-            Submenu,
-            Trade,
-            Wait,
-            Leave,
             Manage
         }
 

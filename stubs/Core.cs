@@ -136,18 +136,12 @@ namespace TaleWorlds.Core
         {
             Identifier = identifier;
             Title = title;
-            ImageIdentifier = imageIdentifier;
-            IsEnabled = isEnabled;
             Hint = hint;
         }
 
         public object Identifier { get; }
 
         public string Title { get; }
-
-        public ImageIdentifier ImageIdentifier { get; }
-
-        public bool IsEnabled { get; }
 
         public string Hint { get; }
     }
@@ -158,8 +152,6 @@ namespace TaleWorlds.Core
         {
             TitleText = titleText;
             Text = text;
-            AffirmativeText = affirmativeText;
-            NegativeText = negativeText;
             AffirmativeAction = affirmativeAction;
             NegativeAction = negativeAction;
         }
@@ -167,10 +159,6 @@ namespace TaleWorlds.Core
         public string TitleText { get; }
 
         public string Text { get; }
-
-        public string AffirmativeText { get; }
-
-        public string NegativeText { get; }
 
         public Action AffirmativeAction { get; }
 
@@ -182,22 +170,13 @@ namespace TaleWorlds.Core
         public TextInquiryData(string titleText, string text, bool isAffirmativeOptionShown, bool isNegativeOptionShown, string affirmativeText, string negativeText, Action<string> affirmativeAction, Action negativeAction, bool shouldInputBeObfuscated = false, Func<string, bool> textCondition = null, string soundEventPath = "", string defaultInputText = "")
         {
             TitleText = titleText;
-            Text = text;
-            AffirmativeText = affirmativeText;
             AffirmativeAction = affirmativeAction;
-            NegativeAction = negativeAction;
             DefaultInputText = defaultInputText;
         }
 
         public string TitleText { get; }
 
-        public string Text { get; }
-
-        public string AffirmativeText { get; }
-
         public Action<string> AffirmativeAction { get; }
-
-        public Action NegativeAction { get; }
 
         public string DefaultInputText { get; }
     }
@@ -376,8 +355,7 @@ namespace TaleWorlds.Core
     {
         Invalid = -1,
         Cut,
-        Pierce,
-        Blunt
+        Pierce
     }
 
     public class ItemModifier : MBObjectBase
@@ -476,12 +454,8 @@ namespace TaleWorlds.Core
             Pistol,
             Musket,
             Bullets,
-            Animal,
-            Book,
-            ChestArmor,
             Cape,
-            HorseHarness,
-            Banner
+            HorseHarness
         }
 
         public TextObject Name { get; set; }

@@ -8,9 +8,6 @@ namespace TaleWorlds.CampaignSystem
     public enum PartyScreenMode
     {
         Normal,
-        Loot,
-        Ransom,
-        PrisonerManage,
         TroopsManage
     }
 
@@ -30,22 +27,19 @@ namespace TaleWorlds.CampaignSystem
         public enum TransferState
         {
             NotTransferable,
-            Transferable,
-            TransferableWithTrade
+            Transferable
         }
 
         public enum TroopType
         {
             Member,
-            Prisoner,
-            None
+            Prisoner
         }
 
         public enum PartyRosterSide : byte
         {
             Left,
-            Right,
-            None
+            Right
         }
 
         public class PartyCommand
@@ -88,18 +82,12 @@ namespace TaleWorlds.CampaignSystem
 
         public TroopRoster RightPrisonerRoster { get; private set; }
 
-        public TextObject LeftPartyName { get; private set; }
-
-        public TextObject Header { get; private set; }
-
         public void Initialize(TroopRoster leftMemberRoster, TroopRoster leftPrisonerRoster, MobileParty ownerParty, bool isDismissMode, TextObject leftPartyName, int leftPartySizeLimit, PartyPresentationDoneButtonDelegate presentationDoneButtonDelegate, TextObject header, bool isTroopUpgradesDisabled = false, bool showProgressBar = false)
         {
             LeftMemberRoster = leftMemberRoster;
             LeftPrisonerRoster = leftPrisonerRoster;
             RightMemberRoster = ownerParty.MemberRoster;
             RightPrisonerRoster = ownerParty.PrisonRoster;
-            LeftPartyName = leftPartyName;
-            Header = header;
             _doneHandler = presentationDoneButtonDelegate;
         }
 

@@ -14,6 +14,8 @@ namespace Tests
     {
         private static CharacterObject Guard => Play.Guard;
 
+        private static readonly string[] SkillButtons = { "OneHand", "TwoHand", "Polearm", "Bow", "Crossbow", "Throwing", "Riding", "Athletics" };
+
         private static int PointsLeft => int.Parse((string)Play.Shown("PointsLeft"));
 
         private static void ClickWhile(string widgetId, Func<bool> condition, bool shift = true)
@@ -28,6 +30,16 @@ namespace Tests
                 {
                     Play.Click(widgetId);
                 }
+            }
+        }
+
+        private static void OpenEditorWithNoSkills()
+        {
+            Play.Start();
+            Play.OpenEditor();
+            foreach (var skill in SkillButtons)
+            {
+                ClickWhile(skill + "Minus", () => true);
             }
         }
 
@@ -86,7 +98,7 @@ namespace Tests
             Assert.Equal(5, Guard.GetSkillValue(DefaultSkills.OneHanded));
             Assert.Equal(points - 5, PointsLeft);
 
-            foreach (var skill in new[] { "TwoHand", "Polearm", "Bow", "Crossbow", "Throwing", "Riding", "Athletics" })
+            foreach (var skill in SkillButtons.Skip(1))
             {
                 var before = PointsLeft;
                 Play.Click(skill + "Minus");
@@ -101,12 +113,7 @@ namespace Tests
         [Fact]
         public void SkillsStayWithinZeroAndThreeThirtyAndPlusNeverSpendsMoreThanIsLeft()
         {
-            Play.Start();
-            Play.OpenEditor();
-            foreach (var skill in new[] { "OneHand", "TwoHand", "Polearm", "Bow", "Crossbow", "Throwing", "Riding", "Athletics" })
-            {
-                ClickWhile(skill + "Minus", () => true);
-            }
+            OpenEditorWithNoSkills();
             Assert.Equal(1200, PointsLeft);
             Assert.All(DefaultSkills.All, s => Assert.Equal(0, Guard.GetSkillValue(s)));
 
@@ -133,12 +140,7 @@ namespace Tests
         [Fact]
         public void LevelIsFiveTimesTheTierOfTheHighestSkillPlusOne()
         {
-            Play.Start();
-            Play.OpenEditor();
-            foreach (var skill in new[] { "OneHand", "TwoHand", "Polearm", "Bow", "Crossbow", "Throwing", "Riding", "Athletics" })
-            {
-                ClickWhile(skill + "Minus", () => true);
-            }
+            OpenEditorWithNoSkills();
             Assert.Equal(11, Guard.Level);
 
             ClickWhile("RidingPlus", () => Guard.GetSkillValue(DefaultSkills.Riding) < 200);
