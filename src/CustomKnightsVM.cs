@@ -217,11 +217,7 @@ namespace BetterPlayerKingdom
                 if (!flag)
                 {
                     this._weapons1 = value;
-                    // The change notice is raised as "Weapons1" while the property is named
-                    // Weapon1, so a binding to Weapon1 is not told when the whole list is
-                    // replaced. RefreshValues only clears and refills this list, so in practice
-                    // only the list-level events reach the screen.
-                    this.OnPropertyChangedWithValue(value, "Weapons1");
+                    this.OnPropertyChangedWithValue(value, "Weapon1");
                 }
             }
         }
@@ -239,7 +235,7 @@ namespace BetterPlayerKingdom
                 if (!flag)
                 {
                     this._weapons2 = value;
-                    this.OnPropertyChangedWithValue(value, "Weapons2");
+                    this.OnPropertyChangedWithValue(value, "Weapon2");
                 }
             }
         }
@@ -257,7 +253,7 @@ namespace BetterPlayerKingdom
                 if (!flag)
                 {
                     this._weapons3 = value;
-                    this.OnPropertyChangedWithValue(value, "Weapons3");
+                    this.OnPropertyChangedWithValue(value, "Weapon3");
                 }
             }
         }
@@ -275,7 +271,7 @@ namespace BetterPlayerKingdom
                 if (!flag)
                 {
                     this._weapons4 = value;
-                    this.OnPropertyChangedWithValue(value, "Weapons4");
+                    this.OnPropertyChangedWithValue(value, "Weapon4");
                 }
             }
         }
