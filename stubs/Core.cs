@@ -269,7 +269,7 @@ namespace TaleWorlds.Core
             return new TextObject(texts.TryGetValue(key, out var text) ? text : key);
         }
 
-        public static void SetText(string id, string text) => texts[id] = text;
+        internal static void SetText(string id, string text) => texts[id] = text;
     }
 
     public class Banner
@@ -585,7 +585,7 @@ namespace TaleWorlds.Core
             _allEquipments = character._equipmentRoster.AllEquipments.ToList();
         }
 
-        public void SetEquipments(IEnumerable<Equipment> equipments)
+        internal void SetEquipments(IEnumerable<Equipment> equipments)
         {
             _equipmentRoster = new MBEquipmentRoster();
             _equipmentRoster.AllEquipments.AddRange(equipments);

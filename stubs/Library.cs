@@ -140,9 +140,9 @@ namespace TaleWorlds.InputSystem
             released.Add(key);
         }
 
-        public static void ClearReleased() => released.Clear();
+        internal static void ClearReleased() => released.Clear();
 
-        public static void Reset()
+        internal static void Reset()
         {
             down.Clear();
             released.Clear();

@@ -17,7 +17,7 @@ namespace TaleWorlds.ObjectSystem
 
         public static MBObjectManager Instance { get; internal set; }
 
-        public T RegisterObject<T>(T obj) where T : MBObjectBase
+        internal T RegisterObject<T>(T obj) where T : MBObjectBase
         {
             if (!_objects.TryGetValue(typeof(T), out var list))
             {
