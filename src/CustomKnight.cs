@@ -353,9 +353,9 @@ namespace BetterPlayerKingdom
 				// have four non-civilian sets.
 				for (int i = 0; i <= 3; i++)
 				{
-					// Empty slots are skipped, so a saved empty slot leaves whatever item the
-					// troop already has there.
-					if (equipments[i] != null && equipments[i].GetEquipmentFromSlot(slot).Item != null && equipments[i].GetEquipmentFromSlot(slot).Item.Name != null)
+					// A saved empty slot is written as a cleared slot; only an item without a name is
+					// skipped.
+					if (equipments[i] != null && (equipments[i].GetEquipmentFromSlot(slot).Item == null || equipments[i].GetEquipmentFromSlot(slot).Item.Name != null))
 					{
 						// Each call rebuilds the troop's whole equipment roster, so with 11 slots
 						// and 4 sets this can run up to 44 times.

@@ -12,6 +12,8 @@ namespace BetterPlayerKingdom
     /// </summary>
     class IndependentClansBehavior : CampaignBehaviorBase
     {
+        private readonly Random random = new Random();
+
         public override void RegisterEvents()
         {
             CampaignEvents.DailyTickEvent.AddNonSerializedListener(this, DailyTick);
@@ -25,7 +27,7 @@ namespace BetterPlayerKingdom
                 {
                     // Roughly a 1% chance per eligible clan per day, since 10 of the 1000 possible
                     // values pass.
-                    if (new Random().Next(0, 1000) < 10)
+                    if (random.Next(0, 1000) < 10)
                     {
                         ClanJoinKingdom(c);
                     }
@@ -109,9 +111,9 @@ namespace BetterPlayerKingdom
                 return 0;
             } else if (kingdom.Settlements.Count == 0)
             {
-                // A landless kingdom returns a negative distance, which the -20 factor turns into
-                // a 20,000,000 bonus that outweighs every other term.
-                return -1000000;
+                // A landless kingdom counts as very far away, which the -20 factor turns into a
+                // 20,000,000 penalty that outweighs every other term.
+                return 1000000;
             } else
             {
                 float shortest = Single.MaxValue;

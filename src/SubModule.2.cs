@@ -48,11 +48,11 @@ namespace BetterPlayerKingdom
         {
             base.OnApplicationTick(dt);
 
-            // An action that queues another action during this loop changes the list while it is
-            // being read and throws.
-            foreach (var action in ActionsToExecuteNextTick) action();
-
+            // The list is emptied before the actions run, so an action queued by one of them waits
+            // for the next tick and an action that throws does not run again.
+            var actions = new List<Action>(ActionsToExecuteNextTick);
             ActionsToExecuteNextTick.Clear();
+            foreach (var action in actions) action();
         }
 
         protected override void OnSubModuleLoad()

@@ -115,10 +115,13 @@ namespace BetterPlayerKingdom
 
             // Make Hero from this template and stats
             CharacterObject characterObject = emperorTemplates[new Random().Next(0, emperorTemplates.Count)];
+            // The shared template takes the chosen sex only while the hero is created from it.
+            var templateIsFemale = characterObject.IsFemale;
             characterObject.IsFemale = isFemale;
             // Age is drawn from ageMin up to ageMax - 1, so 30 to 35 yields 30 to 34. The hero is
             // created under the player's clan and moved to the new clan further down.
             var family = HeroCreator.CreateSpecialHero(characterObject, homeSettlement, null, Hero.MainHero.Clan, new Random().Next(ageMin, ageMax));
+            characterObject.IsFemale = templateIsFemale;
             family.ChangeState(Hero.CharacterStates.Active);
 
             // Apply traits

@@ -119,19 +119,27 @@ namespace Tests
         }
 
         [Fact]
-        public void ThePlayersKingdomAndAnEliminatedKingdomAreNeverChosen()
+        public void ThePlayersKingdomAndAnEliminatedOrLandlessKingdomAreNeverChosen()
         {
-            Play.Start();
-            Vlandia.IsEliminated = true;
-
-            for (var day = 0; day < 1000; day++)
+            void NoClanJoinsInAThousandDays()
             {
-                GameHost.PassDay();
+                for (var day = 0; day < 1000; day++)
+                {
+                    GameHost.PassDay();
+                }
+
+                Assert.Null(Play.Clan("clan_haen").Kingdom);
+                Assert.Null(Play.Clan("clan_sorn").Kingdom);
+                Assert.Empty(InformationManager.QuickInformation);
             }
 
-            Assert.Null(Play.Clan("clan_haen").Kingdom);
-            Assert.Null(Play.Clan("clan_sorn").Kingdom);
-            Assert.Empty(InformationManager.QuickInformation);
+            Play.Start();
+            Vlandia.IsEliminated = true;
+            NoClanJoinsInAThousandDays();
+
+            Play.Start();
+            Vlandia.Settlements.ForEach(s => s.OwnerClan = Play.Clan("player_clan"));
+            NoClanJoinsInAThousandDays();
         }
     }
 }

@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using BetterPlayerKingdom;
 using HarmonyLib;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.Core;
@@ -37,6 +39,23 @@ namespace Tests
             GameHost.StartGame(new CustomBattle());
 
             Assert.Empty(GameHost.GameStarter.CampaignBehaviors);
+        }
+
+        [Fact]
+        public void AnActionQueuedByAQueuedActionOrOneThatThrowsRunsOnce()
+        {
+            GameHost.LoadModule(Play.ModuleFolder);
+            var runs = 0;
+            SubModule.ExecuteActionOnNextTick(() => SubModule.ExecuteActionOnNextTick(() => runs++));
+
+            GameHost.Tick();
+            Assert.Equal(0, runs);
+            GameHost.Tick();
+            Assert.Equal(1, runs);
+
+            SubModule.ExecuteActionOnNextTick(() => throw new InvalidOperationException());
+            Assert.Throws<InvalidOperationException>(() => GameHost.Tick());
+            GameHost.Tick();
         }
     }
 }

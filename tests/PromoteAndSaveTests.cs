@@ -113,6 +113,7 @@ namespace Tests
             Play.ChangeGear("ChangeWep4", "Empty", 0, 1, 2, 3);
             Play.ChangeGear("ChangeMount", "Riding Horse", 0);
             Play.ChangeGear("ChangeHelmet", "Nasal Helmet", 2);
+            Play.ChangeGear("ChangeChestArmor", "Empty", 0);
             Play.Click("RidingMinus");
             Play.Click("Rename");
             InformationManager.AnswerText("Saved Guard");
@@ -122,6 +123,7 @@ namespace Tests
             GameHost.Tick();
             var skills = DefaultSkills.All.Select(Play.Guard.GetSkillValue).ToArray();
             var (level, isFemale) = (Play.Guard.Level, Play.Guard.IsFemale);
+            Assert.Null(Play.Guard.AllEquipments[0][EquipmentIndex.Body].Item);
             var gear = Play.Guard.AllEquipments.Where(e => !e.IsCivilian).Select(e => Enumerable.Range(0, 12).Select(i => e[i].Item?.StringId).ToArray()).ToArray();
 
             var save = GameHost.Save();
