@@ -17,13 +17,13 @@ namespace BetterPlayerKingdom
 	/// </summary>
 	internal class CustomKnight
 	{
-		private Equipment _equimpent;
+		private Equipment _equipment;
 
-        private Equipment _equimpent2;
+        private Equipment _equipment2;
 
-        private Equipment _equimpent3;
+        private Equipment _equipment3;
 
-        private Equipment _equimpent4;
+        private Equipment _equipment4;
 
         private int _level;
 
@@ -70,10 +70,10 @@ namespace BetterPlayerKingdom
             _name = knight.Name.ToString();
             _level = knight.Level;
 
-            this._equimpent = standard_equipment[0];
-            this._equimpent2 = standard_equipment[1];
-            this._equimpent3 = standard_equipment[2];
-            this._equimpent4 = standard_equipment[3];
+            this._equipment = standard_equipment[0];
+            this._equipment2 = standard_equipment[1];
+            this._equipment3 = standard_equipment[2];
+            this._equipment4 = standard_equipment[3];
             this._athletics = knight.GetSkillValue(DefaultSkills.Athletics);
             this._riding = knight.GetSkillValue(DefaultSkills.Riding);
             this._one_hand = knight.GetSkillValue(DefaultSkills.OneHanded);
@@ -108,11 +108,11 @@ namespace BetterPlayerKingdom
         {
             get
             {
-                return this._equimpent;
+                return this._equipment;
             }
             set
             {
-                this._equimpent = value;
+                this._equipment = value;
             }
         }
 
@@ -238,11 +238,11 @@ namespace BetterPlayerKingdom
         {
             get
             {
-                return _equimpent2;
+                return _equipment2;
             }
             set
             {
-                _equimpent2 = value;
+                _equipment2 = value;
             }
         }
 
@@ -251,11 +251,11 @@ namespace BetterPlayerKingdom
         {
             get
             {
-                return _equimpent3;
+                return _equipment3;
             }
             set
             {
-                _equimpent3 = value;
+                _equipment3 = value;
             }
         }
 
@@ -264,11 +264,11 @@ namespace BetterPlayerKingdom
         {
             get
             {
-                return _equimpent4;
+                return _equipment4;
             }
             set
             {
-                _equimpent4 = value;
+                _equipment4 = value;
             }
         }
 
@@ -451,9 +451,9 @@ namespace BetterPlayerKingdom
 		/// </summary>
 		private void UpdateSelectedUnitEquipment(CharacterObject character, List<Equipment> equipments)
 		{
-			var instance = new MBEquipmentRoster();
-			GetInstanceField<MBEquipmentRoster>(instance, "_equipments").SetValue(instance, equipments);
-			GetInstanceField<BasicCharacterObject>(character, "_equipmentRoster").SetValue(character, instance);
+			var roster = new MBEquipmentRoster();
+			GetInstanceField<MBEquipmentRoster>(roster, "_equipments").SetValue(roster, equipments);
+			GetInstanceField<BasicCharacterObject>(character, "_equipmentRoster").SetValue(character, roster);
 			character.InitializeEquipmentsOnLoad(character);
 		}
 
