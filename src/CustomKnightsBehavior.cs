@@ -100,12 +100,11 @@ namespace BetterPlayerKingdom
             list.Add(new InquiryElement(2, "3 : " + (allEquip[2][ToEquipmentSlot(equipmentType)].Item == null ? "Empty" : allEquip[2][ToEquipmentSlot(equipmentType)].Item.Name.ToString()), allEquip[2][ToEquipmentSlot(equipmentType)].Item == null ? new ImageIdentifier() : new ImageIdentifier(allEquip[2][ToEquipmentSlot(equipmentType)].Item, "")));
             list.Add(new InquiryElement(3, "4 : " + (allEquip[3][ToEquipmentSlot(equipmentType)].Item == null ? "Empty" : allEquip[3][ToEquipmentSlot(equipmentType)].Item.Name.ToString()), allEquip[3][ToEquipmentSlot(equipmentType)].Item == null ? new ImageIdentifier() : new ImageIdentifier(allEquip[3][ToEquipmentSlot(equipmentType)].Item, "")));
 
-            InformationManager.ShowMultiSelectionInquiry(new MultiSelectionInquiryData("Select variartions sets to change", "", list, true, 4, "Continue", null, new Action<List<InquiryElement>>((List<InquiryElement> args) =>
+            InformationManager.ShowMultiSelectionInquiry(new MultiSelectionInquiryData("Select variartions sets to change", "", list, true, 4, "Continue", null, (List<InquiryElement> args) =>
             {
-                List<InquiryElement> obj = args;
                 // An empty selection leaves the inquiry open and changes nothing. Any other result
                 // replaces updateSlots completely.
-                if (obj != null && !obj.Any())
+                if (args != null && !args.Any())
                 {
                     return;
                 }
@@ -119,16 +118,16 @@ namespace BetterPlayerKingdom
                 // because the current inquiry is still being closed here.
                 SubModule.ExecuteActionOnNextTick(delegate ()
                 {
-                    UpgradeGear2(equipmentType);
+                    UpgradeGearSelectItem(equipmentType);
                 });
-            }), null), false);
+            }, null), false);
         }
 
         /// <summary>
         /// Second step: the player picks one item for the slot. Only items whose type fits the slot
         /// are listed, so an unknown slot name gives a list that holds only "Empty".
         /// </summary>
-        public static void UpgradeGear2(string equipmentType)
+        public static void UpgradeGearSelectItem(string equipmentType)
         {
             List<InquiryElement> list = new List<InquiryElement>();
             // The "Empty" entry carries a null identifier. It therefore becomes a null item in the
@@ -144,12 +143,11 @@ namespace BetterPlayerKingdom
             }
             // Compare puts the null "Empty" entry first, then items not crafted by the player,
             // then player-crafted items. Within each group, items are ordered by name.
-            list.Sort(new Comparison<InquiryElement>(Compare));
+            list.Sort(Compare);
 
-            InformationManager.ShowMultiSelectionInquiry(new MultiSelectionInquiryData("Select new equipment", "", list, true, 1, "Continue", null, new Action<List<InquiryElement>>((List<InquiryElement> args) =>
+            InformationManager.ShowMultiSelectionInquiry(new MultiSelectionInquiryData("Select new equipment", "", list, true, 1, "Continue", null, (List<InquiryElement> args) =>
             {
-                List<InquiryElement> obj = args;
-                if (obj != null && !obj.Any())
+                if (args != null && !args.Any())
                 {
                     return;
                 }
@@ -161,7 +159,7 @@ namespace BetterPlayerKingdom
                 {
                     UpgradeGearFinalize(ToEquipmentSlot(equipmentType), item);
                 });
-            }), null), false);
+            }, null), false);
         }
 
         /// <summary>
@@ -204,22 +202,22 @@ namespace BetterPlayerKingdom
                     hint += "{=eIws123Z}Leg Armor : " + item.ArmorComponent.LegArmor.ToString() + "\n";
                 }
             }
-            else if (!(item.WeaponComponent == null) && item.Weapons.Count > 0)
+            else if (item.WeaponComponent != null && item.Weapons.Count > 0)
             {
-                WeaponComponentData weapon1 = item.Weapons[0];
-                hint += "{=sqdzHOPe}Class : " + GameTexts.FindText("str_inventory_weapon", ((int)weapon1.WeaponClass).ToString())?.ToString() + "\n";
-                hint += "{=hn9TPqhK}Weapon Tier : " + ((int)(weapon1.WeaponTier + 1)).ToString() + "\n";
-                switch (WeaponComponentData.GetItemTypeFromWeaponClass(weapon1.WeaponClass))
+                WeaponComponentData weapon = item.Weapons[0];
+                hint += "{=sqdzHOPe}Class : " + GameTexts.FindText("str_inventory_weapon", ((int)weapon.WeaponClass).ToString())?.ToString() + "\n";
+                hint += "{=hn9TPqhK}Weapon Tier : " + ((int)(weapon.WeaponTier + 1)).ToString() + "\n";
+                switch (WeaponComponentData.GetItemTypeFromWeaponClass(weapon.WeaponClass))
                 {
                     case ItemObject.ItemTypeEnum.OneHandedWeapon:
                     case ItemObject.ItemTypeEnum.TwoHandedWeapon:
                     case ItemObject.ItemTypeEnum.Polearm:
-                        if ((int)weapon1.SwingDamageType != -1)
+                        if (weapon.SwingDamageType != DamageTypes.Invalid)
                         {
                             hint += "{=sVZaIPoQ}Swing Speed : " + item.WeaponComponent.Weapons[0].SwingSpeed.ToString() + "\n";
                             hint += "{=QeToaiLt}Swing Damage : " + item.WeaponComponent.Weapons[0].SwingDamage.ToString() + "\n";
                         }
-                        if ((int)weapon1.ThrustDamageType != -1)
+                        if (weapon.ThrustDamageType != DamageTypes.Invalid)
                         {
                             hint += "{=4uMWNDoi}Thrust Speed : " + item.WeaponComponent.Weapons[0].ThrustSpeed.ToString() + "\n";
                             hint += "{=dO95yR9b}Thrust Damage : " + item.WeaponComponent.Weapons[0].ThrustDamage.ToString() + "\n";
@@ -246,7 +244,7 @@ namespace BetterPlayerKingdom
                 }
                 // Ammunition returns here with its own lines, added after any lines from the
                 // switch above.
-                if (weapon1.IsAmmo)
+                if (weapon.IsAmmo)
                 {
                     hint += "{=TAnabTdy}Accuracy : " + item.WeaponComponent.Weapons[0].Accuracy.ToString() + "\n";
                     hint += "{=s31DnnAf}Damage : " + item.WeaponComponent.Weapons[0].ThrustDamage.ToString() + "\n";
@@ -304,24 +302,24 @@ namespace BetterPlayerKingdom
         /// </summary>
         private static int CalcTier()
         {
-            int num = findHighestStat();
-            if (num > 300)
+            int highestSkill = findHighestStat();
+            if (highestSkill > 300)
             {
                 return 7;
             }
-            else if (num > 200)
+            else if (highestSkill > 200)
             {
                 return 6;
             }
-            else if (num > 150)
+            else if (highestSkill > 150)
             {
                 return 5;
             }
-            else if (num > 100)
+            else if (highestSkill > 100)
             {
                 return 4;
             }
-            else if (num > 60)
+            else if (highestSkill > 60)
             {
                 return 3;
             }
@@ -334,41 +332,41 @@ namespace BetterPlayerKingdom
         /// </summary>
         private static int findHighestStat()
         {
-            int num = 0;
+            int highest = 0;
             CharacterObject character = Game.Current.ObjectManager.GetObject<CharacterObject>("_knight_placeholder");
-            if (character.GetSkillValue(DefaultSkills.OneHanded) > num)
+            if (character.GetSkillValue(DefaultSkills.OneHanded) > highest)
             {
-                num = character.GetSkillValue(DefaultSkills.OneHanded);
+                highest = character.GetSkillValue(DefaultSkills.OneHanded);
             }
-            if (character.GetSkillValue(DefaultSkills.TwoHanded) > num)
+            if (character.GetSkillValue(DefaultSkills.TwoHanded) > highest)
             {
-                num = character.GetSkillValue(DefaultSkills.TwoHanded);
+                highest = character.GetSkillValue(DefaultSkills.TwoHanded);
             }
-            if (character.GetSkillValue(DefaultSkills.Polearm) > num)
+            if (character.GetSkillValue(DefaultSkills.Polearm) > highest)
             {
-                num = character.GetSkillValue(DefaultSkills.Polearm);
+                highest = character.GetSkillValue(DefaultSkills.Polearm);
             }
-            if (character.GetSkillValue(DefaultSkills.Bow) > num)
+            if (character.GetSkillValue(DefaultSkills.Bow) > highest)
             {
-                num = character.GetSkillValue(DefaultSkills.Bow);
+                highest = character.GetSkillValue(DefaultSkills.Bow);
             }
-            if (character.GetSkillValue(DefaultSkills.Crossbow) > num)
+            if (character.GetSkillValue(DefaultSkills.Crossbow) > highest)
             {
-                num = character.GetSkillValue(DefaultSkills.Crossbow);
+                highest = character.GetSkillValue(DefaultSkills.Crossbow);
             }
-            if (character.GetSkillValue(DefaultSkills.Throwing) > num)
+            if (character.GetSkillValue(DefaultSkills.Throwing) > highest)
             {
-                num = character.GetSkillValue(DefaultSkills.Throwing);
+                highest = character.GetSkillValue(DefaultSkills.Throwing);
             }
-            if (character.GetSkillValue(DefaultSkills.Riding) > num)
+            if (character.GetSkillValue(DefaultSkills.Riding) > highest)
             {
-                num = character.GetSkillValue(DefaultSkills.Riding);
+                highest = character.GetSkillValue(DefaultSkills.Riding);
             }
-            if (character.GetSkillValue(DefaultSkills.Athletics) > num)
+            if (character.GetSkillValue(DefaultSkills.Athletics) > highest)
             {
-                num = character.GetSkillValue(DefaultSkills.Athletics);
+                highest = character.GetSkillValue(DefaultSkills.Athletics);
             }
-            return num;
+            return highest;
         }
 
         /// <summary>
@@ -401,20 +399,19 @@ namespace BetterPlayerKingdom
         private static void UpdateSelectedUnitEquipment(CharacterObject character, List<Equipment> equipments)
         {
             MBEquipmentRoster mbequipmentRoster = new MBEquipmentRoster();
-            ((FieldInfo)GetInstanceField(mbequipmentRoster, "_equipments")).SetValue(mbequipmentRoster, equipments);
-            ((FieldInfo)GetInstanceField<BasicCharacterObject>(character, "_equipmentRoster")).SetValue(character, mbequipmentRoster);
+            GetInstanceField(mbequipmentRoster, "_equipments").SetValue(mbequipmentRoster, equipments);
+            GetInstanceField<BasicCharacterObject>(character, "_equipmentRoster").SetValue(character, mbequipmentRoster);
             character.InitializeEquipmentsOnLoad(character);
         }
 
         /// <summary>
-        /// Returns the FieldInfo, typed as object, for a field declared on T. It returns null if no
-        /// such field exists, and the callers cast the result and use it directly.
+        /// Returns the FieldInfo for a field declared on T. It returns null if no such field exists,
+        /// and the callers use the result directly.
         /// </summary>
-        internal static object GetInstanceField<T>(T instance, string fieldName)
+        internal static FieldInfo GetInstanceField<T>(T instance, string fieldName)
         {
             BindingFlags bindFlags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-            FieldInfo field = typeof(T).GetField(fieldName, bindFlags);
-            return field;
+            return typeof(T).GetField(fieldName, bindFlags);
         }
 
         /// <summary>
@@ -481,7 +478,7 @@ namespace BetterPlayerKingdom
         public static void rename()
         {
             // The name is applied only when the player confirms. Cancel passes no action.
-            InformationManager.ShowTextInquiry(new TextInquiryData("Rename", "Enter new name", true, true, "Procede", "Cancel", new Action<string>((string s) => newName(s)), null), false);
+            InformationManager.ShowTextInquiry(new TextInquiryData("Rename", "Enter new name", true, true, "Procede", "Cancel", newName, null), false);
         }
 
         /// <summary>
@@ -502,21 +499,20 @@ namespace BetterPlayerKingdom
         /// </summary>
         public static void ChangeCulture()
         {
-            List<CultureObject> list = new List<CultureObject>();
-            List<InquiryElement> list2 = new List<InquiryElement>();
+            List<CultureObject> cultures = new List<CultureObject>();
+            List<InquiryElement> elements = new List<InquiryElement>();
             foreach (Kingdom kingdom in Campaign.Current.Kingdoms)
             {
-                if (kingdom != null && !list.Contains(kingdom.Culture))
+                if (kingdom != null && !cultures.Contains(kingdom.Culture))
                 {
-                    list.Add(kingdom.Culture);
-                    list2.Add(new InquiryElement(kingdom.Culture, kingdom.Culture.Name.ToString(), new ImageIdentifier(kingdom.Banner)));
+                    cultures.Add(kingdom.Culture);
+                    elements.Add(new InquiryElement(kingdom.Culture, kingdom.Culture.Name.ToString(), new ImageIdentifier(kingdom.Banner)));
                 }
             }
 
-            InformationManager.ShowMultiSelectionInquiry(new MultiSelectionInquiryData("Select Culture", "", list2, true, 1, "Continue", null, new Action<List<InquiryElement>>((List<InquiryElement> args) =>
+            InformationManager.ShowMultiSelectionInquiry(new MultiSelectionInquiryData("Select Culture", "", elements, true, 1, "Continue", null, (List<InquiryElement> args) =>
             {
-                List<InquiryElement> obj = args;
-                if (obj != null && !obj.Any())
+                if (args != null && !args.Any())
                 {
                     return;
                 }
@@ -526,25 +522,25 @@ namespace BetterPlayerKingdom
                 {
                     SetCulture(culture);
                 });
-            }), null), false);
+            }, null), false);
         }
 
         /// <summary>
-        /// Chooses the formation from the first equipment set. A filled slot 10 together with a bow
-        /// or crossbow gives horse archer. Slot 10 alone gives cavalry, a bow or crossbow alone
-        /// gives ranged, and anything else gives infantry. Each group number matches its class.
+        /// Chooses the formation from the first equipment set. A horse together with a bow or
+        /// crossbow gives horse archer. A horse alone gives cavalry, a bow or crossbow alone gives
+        /// ranged, and anything else gives infantry. Each group number matches its class.
         /// </summary>
         public static void SetDefaultGroup()
         {
             CharacterObject character = Game.Current.ObjectManager.GetObject<CharacterObject>("_knight_placeholder");
-            if (isRanged(character) && character.Equipment[10].Item != null)
+            if (isRanged(character) && character.Equipment[EquipmentIndex.Horse].Item != null)
             {
                 // DefaultFormationClass is set through reflection because it cannot be assigned
                 // directly from here.
                 typeof(CharacterObject).GetProperty("DefaultFormationClass").SetValue(character, FormationClass.HorseArcher, null);
                 character.DefaultFormationGroup = 3;
             }
-            else if (character.Equipment[10].Item != null)
+            else if (character.Equipment[EquipmentIndex.Horse].Item != null)
             {
                 typeof(CharacterObject).GetProperty("DefaultFormationClass").SetValue(character, FormationClass.Cavalry, null);
                 character.DefaultFormationGroup = 2;
@@ -569,7 +565,7 @@ namespace BetterPlayerKingdom
             for (int i = 0; i < 4; i++)
             {
                 ItemObject item = character.Equipment[i].Item;
-                if (!(item == null) && (item.ItemType == ItemObject.ItemTypeEnum.Bow || item.ItemType == ItemObject.ItemTypeEnum.Crossbow))
+                if (item != null && (item.ItemType == ItemObject.ItemTypeEnum.Bow || item.ItemType == ItemObject.ItemTypeEnum.Crossbow))
                 {
                     return true;
                 }
@@ -725,7 +721,7 @@ namespace BetterPlayerKingdom
 
         public override void RegisterEvents()
         {
-            CampaignEvents.OnSessionLaunchedEvent.AddNonSerializedListener(this, new Action<CampaignGameStarter>(GameStart));
+            CampaignEvents.OnSessionLaunchedEvent.AddNonSerializedListener(this, GameStart);
         }
 
         /// <summary>
