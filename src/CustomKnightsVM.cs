@@ -87,55 +87,53 @@ namespace BetterPlayerKingdom
             Name.Add(new BindingListStringItem(_character.Name.ToString()));
 
             Weapon1 = new MBBindingList<CharacterEquipmentItemVM>();
-            // Equipment slots are used as numbered indices: 0 to 3 are the weapons, 5 head, 6
-            // body, 7 legs, 8 gloves, 9 cape, 10 mount and 11 harness. Slot 4 is never shown.
-            // RefreshValues must use the same mapping.
-            Weapon1.Add(new CharacterEquipmentItemVM(_character.Equipment[0].Item));
+            // The extra weapon slot is never shown. RefreshValues must use the same slots.
+            Weapon1.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Weapon0].Item));
             Weapon1Name = new MBBindingList<BindingListStringItem>();
             // An empty slot shows "None", so an item name is read only when the slot holds an
             // item.
-            Weapon1Name.Add(new BindingListStringItem("Weapon 1 : " + (_character.Equipment[0].Item == null ? "None": _character.Equipment[0].Item.Name.ToString())));
+            Weapon1Name.Add(new BindingListStringItem("Weapon 1 : " + (_character.Equipment[EquipmentIndex.Weapon0].Item == null ? "None": _character.Equipment[EquipmentIndex.Weapon0].Item.Name.ToString())));
             Weapon2 = new MBBindingList<CharacterEquipmentItemVM>();
-            Weapon2.Add(new CharacterEquipmentItemVM(_character.Equipment[1].Item));
+            Weapon2.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Weapon1].Item));
             Weapon2Name = new MBBindingList<BindingListStringItem>();
-            Weapon2Name.Add(new BindingListStringItem("Weapon 2 : " + (_character.Equipment[1].Item == null ? "None" : _character.Equipment[1].Item.Name.ToString())));
+            Weapon2Name.Add(new BindingListStringItem("Weapon 2 : " + (_character.Equipment[EquipmentIndex.Weapon1].Item == null ? "None" : _character.Equipment[EquipmentIndex.Weapon1].Item.Name.ToString())));
             Weapon3 = new MBBindingList<CharacterEquipmentItemVM>();
-            Weapon3.Add(new CharacterEquipmentItemVM(_character.Equipment[2].Item));
+            Weapon3.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Weapon2].Item));
             Weapon3Name = new MBBindingList<BindingListStringItem>();
-            Weapon3Name.Add(new BindingListStringItem("Weapon 3 : " + (_character.Equipment[2].Item == null ? "None" : _character.Equipment[2].Item.Name.ToString())));
+            Weapon3Name.Add(new BindingListStringItem("Weapon 3 : " + (_character.Equipment[EquipmentIndex.Weapon2].Item == null ? "None" : _character.Equipment[EquipmentIndex.Weapon2].Item.Name.ToString())));
             Weapon4 = new MBBindingList<CharacterEquipmentItemVM>();
-            Weapon4.Add(new CharacterEquipmentItemVM(_character.Equipment[3].Item));
+            Weapon4.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Weapon3].Item));
             Weapon4Name = new MBBindingList<BindingListStringItem>();
-            Weapon4Name.Add(new BindingListStringItem("Weapon 4 : " + (_character.Equipment[3].Item == null ? "None" : _character.Equipment[3].Item.Name.ToString())));
+            Weapon4Name.Add(new BindingListStringItem("Weapon 4 : " + (_character.Equipment[EquipmentIndex.Weapon3].Item == null ? "None" : _character.Equipment[EquipmentIndex.Weapon3].Item.Name.ToString())));
 
             Helmet = new MBBindingList<CharacterEquipmentItemVM>();
-            Helmet.Add(new CharacterEquipmentItemVM(_character.Equipment[5].Item));
+            Helmet.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Head].Item));
             HelmetName = new MBBindingList<BindingListStringItem>();
-            HelmetName.Add(new BindingListStringItem("Helmet : " + (_character.Equipment[5].Item == null ? "None" : _character.Equipment[5].Item.Name.ToString())));
+            HelmetName.Add(new BindingListStringItem("Helmet : " + (_character.Equipment[EquipmentIndex.Head].Item == null ? "None" : _character.Equipment[EquipmentIndex.Head].Item.Name.ToString())));
             Cape = new MBBindingList<CharacterEquipmentItemVM>();
-            Cape.Add(new CharacterEquipmentItemVM(_character.Equipment[9].Item));
+            Cape.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Cape].Item));
             CapeName = new MBBindingList<BindingListStringItem>();
-            CapeName.Add(new BindingListStringItem("Cape : " + (_character.Equipment[9].Item == null ? "None" : _character.Equipment[9].Item.Name.ToString())));
+            CapeName.Add(new BindingListStringItem("Cape : " + (_character.Equipment[EquipmentIndex.Cape].Item == null ? "None" : _character.Equipment[EquipmentIndex.Cape].Item.Name.ToString())));
             Chest = new MBBindingList<CharacterEquipmentItemVM>();
-            Chest.Add(new CharacterEquipmentItemVM(_character.Equipment[6].Item));
+            Chest.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Body].Item));
             ChestName = new MBBindingList <BindingListStringItem>();
-            ChestName.Add(new BindingListStringItem("Chest : " + (_character.Equipment[6].Item == null ? "None" : _character.Equipment[6].Item.Name.ToString())));
+            ChestName.Add(new BindingListStringItem("Chest : " + (_character.Equipment[EquipmentIndex.Body].Item == null ? "None" : _character.Equipment[EquipmentIndex.Body].Item.Name.ToString())));
             Gloves = new MBBindingList<CharacterEquipmentItemVM>();
-            Gloves.Add(new CharacterEquipmentItemVM(_character.Equipment[8].Item));
+            Gloves.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Gloves].Item));
             GlovesName = new MBBindingList<BindingListStringItem>();
-            GlovesName.Add(new BindingListStringItem("Gloves : " + (_character.Equipment[8].Item == null ? "None" : _character.Equipment[8].Item.Name.ToString())));
+            GlovesName.Add(new BindingListStringItem("Gloves : " + (_character.Equipment[EquipmentIndex.Gloves].Item == null ? "None" : _character.Equipment[EquipmentIndex.Gloves].Item.Name.ToString())));
             Boots = new MBBindingList<CharacterEquipmentItemVM>();
-            Boots.Add(new CharacterEquipmentItemVM(_character.Equipment[7].Item));
+            Boots.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Leg].Item));
             BootsName = new MBBindingList<BindingListStringItem>();
-            BootsName.Add(new BindingListStringItem("Boots : " + (_character.Equipment[7].Item == null ? "None" : _character.Equipment[7].Item.Name.ToString())));
+            BootsName.Add(new BindingListStringItem("Boots : " + (_character.Equipment[EquipmentIndex.Leg].Item == null ? "None" : _character.Equipment[EquipmentIndex.Leg].Item.Name.ToString())));
             Mount = new MBBindingList<CharacterEquipmentItemVM>();
-            Mount.Add(new CharacterEquipmentItemVM(_character.Equipment[10].Item));
+            Mount.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Horse].Item));
             MountName = new MBBindingList<BindingListStringItem>();
-            MountName.Add(new BindingListStringItem("Mount : " + (_character.Equipment[10].Item == null ? "None" : _character.Equipment[10].Item.Name.ToString())));
+            MountName.Add(new BindingListStringItem("Mount : " + (_character.Equipment[EquipmentIndex.Horse].Item == null ? "None" : _character.Equipment[EquipmentIndex.Horse].Item.Name.ToString())));
             Harness = new MBBindingList<CharacterEquipmentItemVM>();
-            Harness.Add(new CharacterEquipmentItemVM(_character.Equipment[11].Item));
+            Harness.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.HorseHarness].Item));
             HarnessName = new MBBindingList<BindingListStringItem>();
-            HarnessName.Add(new BindingListStringItem("Harness: " + (_character.Equipment[11].Item == null ? "None" : _character.Equipment[11].Item.Name.ToString())));
+            HarnessName.Add(new BindingListStringItem("Harness: " + (_character.Equipment[EquipmentIndex.HorseHarness].Item == null ? "None" : _character.Equipment[EquipmentIndex.HorseHarness].Item.Name.ToString())));
             GenderString = new MBBindingList<BindingListStringItem>();
             GenderString.Add(new BindingListStringItem("Gender : " + ((_character.IsFemale) ? "Female": "Male")));
             CultureString = new MBBindingList<BindingListStringItem>();
@@ -144,10 +142,6 @@ namespace BetterPlayerKingdom
             // Shown as text because the binding is a string. It can be negative when the skills
             // total more than 1200.
             PointsLeft = pointLeft().ToString();
-
-
-            return;
-
         }
         
         [DataSourceProperty]
@@ -159,8 +153,7 @@ namespace BetterPlayerKingdom
             }
             set
             {
-                bool flag = value == this._unitCharacter;
-                if (!flag)
+                if (value != this._unitCharacter)
                 {
                     this._unitCharacter = value;
                     this.OnPropertyChangedWithValue(value, "UnitCharacter");
@@ -194,8 +187,7 @@ namespace BetterPlayerKingdom
             }
             set
             {
-                bool flag = value == this._skills;
-                if (!flag)
+                if (value != this._skills)
                 {
                     this._skills = value;
                     this.OnPropertyChangedWithValue(value, "Skills");
@@ -213,8 +205,7 @@ namespace BetterPlayerKingdom
             }
             set
             {
-                bool flag = value == this._weapons1;
-                if (!flag)
+                if (value != this._weapons1)
                 {
                     this._weapons1 = value;
                     this.OnPropertyChangedWithValue(value, "Weapon1");
@@ -231,8 +222,7 @@ namespace BetterPlayerKingdom
             }
             set
             {
-                bool flag = value == this._weapons2;
-                if (!flag)
+                if (value != this._weapons2)
                 {
                     this._weapons2 = value;
                     this.OnPropertyChangedWithValue(value, "Weapon2");
@@ -249,8 +239,7 @@ namespace BetterPlayerKingdom
             }
             set
             {
-                bool flag = value == this._weapons3;
-                if (!flag)
+                if (value != this._weapons3)
                 {
                     this._weapons3 = value;
                     this.OnPropertyChangedWithValue(value, "Weapon3");
@@ -267,8 +256,7 @@ namespace BetterPlayerKingdom
             }
             set
             {
-                bool flag = value == this._weapons4;
-                if (!flag)
+                if (value != this._weapons4)
                 {
                     this._weapons4 = value;
                     this.OnPropertyChangedWithValue(value, "Weapon4");
@@ -285,8 +273,7 @@ namespace BetterPlayerKingdom
             }
             set
             {
-                bool flag = value == this._helmet;
-                if (!flag)
+                if (value != this._helmet)
                 {
                     this._helmet = value;
                     this.OnPropertyChangedWithValue(value, "Helmet");
@@ -303,8 +290,7 @@ namespace BetterPlayerKingdom
             }
             set
             {
-                bool flag = value == this._cape;
-                if (!flag)
+                if (value != this._cape)
                 {
                     this._cape = value;
                     this.OnPropertyChangedWithValue(value, "Cape");
@@ -321,8 +307,7 @@ namespace BetterPlayerKingdom
             }
             set
             {
-                bool flag = value == this._chest;
-                if (!flag)
+                if (value != this._chest)
                 {
                     this._chest = value;
                     this.OnPropertyChangedWithValue(value, "Chest");
@@ -339,8 +324,7 @@ namespace BetterPlayerKingdom
             }
             set
             {
-                bool flag = value == this._gloves;
-                if (!flag)
+                if (value != this._gloves)
                 {
                     this._gloves = value;
                     this.OnPropertyChangedWithValue(value, "Gloves");
@@ -357,8 +341,7 @@ namespace BetterPlayerKingdom
             }
             set
             {
-                bool flag = value == this._boots;
-                if (!flag)
+                if (value != this._boots)
                 {
                     this._boots = value;
                     this.OnPropertyChangedWithValue(value, "Boots");
@@ -375,8 +358,7 @@ namespace BetterPlayerKingdom
             }
             set
             {
-                bool flag = value == this._mount;
-                if (!flag)
+                if (value != this._mount)
                 {
                     this._mount = value;
                     this.OnPropertyChangedWithValue(value, "Mount");
@@ -393,8 +375,7 @@ namespace BetterPlayerKingdom
             }
             set
             {
-                bool flag = value == this._harness;
-                if (!flag)
+                if (value != this._harness)
                 {
                     this._harness = value;
                     this.OnPropertyChangedWithValue(value, "Harness");
@@ -555,8 +536,7 @@ namespace BetterPlayerKingdom
             }
             set
             {
-                bool flag = value == this._propertiesList;
-                if (!flag)
+                if (value != this._propertiesList)
                 {
                     this._propertiesList = value;
                     this.OnPropertyChangedWithValue(value, "PropertiesList");
@@ -599,50 +579,50 @@ namespace BetterPlayerKingdom
 
 
             Weapon1.Clear();
-            Weapon1.Add(new CharacterEquipmentItemVM(_character.Equipment[0].Item));
+            Weapon1.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Weapon0].Item));
             Weapon1Name = new MBBindingList<BindingListStringItem>();
-            Weapon1Name.Add(new BindingListStringItem("Weapon 1 : " + (_character.Equipment[0].Item == null ? "None" : _character.Equipment[0].Item.Name.ToString())));
+            Weapon1Name.Add(new BindingListStringItem("Weapon 1 : " + (_character.Equipment[EquipmentIndex.Weapon0].Item == null ? "None" : _character.Equipment[EquipmentIndex.Weapon0].Item.Name.ToString())));
             Weapon2.Clear();
-            Weapon2.Add(new CharacterEquipmentItemVM(_character.Equipment[1].Item));
+            Weapon2.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Weapon1].Item));
             Weapon2Name = new MBBindingList<BindingListStringItem>();
-            Weapon2Name.Add(new BindingListStringItem("Weapon 2 : " + (_character.Equipment[1].Item == null ? "None" : _character.Equipment[1].Item.Name.ToString())));
+            Weapon2Name.Add(new BindingListStringItem("Weapon 2 : " + (_character.Equipment[EquipmentIndex.Weapon1].Item == null ? "None" : _character.Equipment[EquipmentIndex.Weapon1].Item.Name.ToString())));
             Weapon3.Clear();
-            Weapon3.Add(new CharacterEquipmentItemVM(_character.Equipment[2].Item));
+            Weapon3.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Weapon2].Item));
             Weapon3Name = new MBBindingList<BindingListStringItem>();
-            Weapon3Name.Add(new BindingListStringItem("Weapon 3 : " + (_character.Equipment[2].Item == null ? "None" : _character.Equipment[2].Item.Name.ToString())));
+            Weapon3Name.Add(new BindingListStringItem("Weapon 3 : " + (_character.Equipment[EquipmentIndex.Weapon2].Item == null ? "None" : _character.Equipment[EquipmentIndex.Weapon2].Item.Name.ToString())));
             Weapon4.Clear();
-            Weapon4.Add(new CharacterEquipmentItemVM(_character.Equipment[3].Item));
+            Weapon4.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Weapon3].Item));
             Weapon4Name = new MBBindingList<BindingListStringItem>();
-            Weapon4Name.Add(new BindingListStringItem("Weapon 4 : " + (_character.Equipment[3].Item == null ? "None" : _character.Equipment[3].Item.Name.ToString())));
+            Weapon4Name.Add(new BindingListStringItem("Weapon 4 : " + (_character.Equipment[EquipmentIndex.Weapon3].Item == null ? "None" : _character.Equipment[EquipmentIndex.Weapon3].Item.Name.ToString())));
 
             Helmet.Clear();
-            Helmet.Add(new CharacterEquipmentItemVM(_character.Equipment[5].Item));
+            Helmet.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Head].Item));
             HelmetName = new MBBindingList<BindingListStringItem>();
-            HelmetName.Add(new BindingListStringItem("Helmet : " + (_character.Equipment[5].Item == null ? "None" : _character.Equipment[5].Item.Name.ToString())));
+            HelmetName.Add(new BindingListStringItem("Helmet : " + (_character.Equipment[EquipmentIndex.Head].Item == null ? "None" : _character.Equipment[EquipmentIndex.Head].Item.Name.ToString())));
             Cape.Clear();
-            Cape.Add(new CharacterEquipmentItemVM(_character.Equipment[9].Item));
+            Cape.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Cape].Item));
             CapeName = new MBBindingList<BindingListStringItem>();
-            CapeName.Add(new BindingListStringItem("Cape : " + (_character.Equipment[9].Item == null ? "None" : _character.Equipment[9].Item.Name.ToString())));
+            CapeName.Add(new BindingListStringItem("Cape : " + (_character.Equipment[EquipmentIndex.Cape].Item == null ? "None" : _character.Equipment[EquipmentIndex.Cape].Item.Name.ToString())));
             Chest.Clear();
-            Chest.Add(new CharacterEquipmentItemVM(_character.Equipment[6].Item));
+            Chest.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Body].Item));
             ChestName = new MBBindingList<BindingListStringItem>();
-            ChestName.Add(new BindingListStringItem("Chest : " + (_character.Equipment[6].Item == null ? "None" : _character.Equipment[6].Item.Name.ToString())));
+            ChestName.Add(new BindingListStringItem("Chest : " + (_character.Equipment[EquipmentIndex.Body].Item == null ? "None" : _character.Equipment[EquipmentIndex.Body].Item.Name.ToString())));
             Gloves.Clear();
-            Gloves.Add(new CharacterEquipmentItemVM(_character.Equipment[8].Item));
+            Gloves.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Gloves].Item));
             GlovesName = new MBBindingList<BindingListStringItem>();
-            GlovesName.Add(new BindingListStringItem("Gloves : " + (_character.Equipment[8].Item == null ? "None" : _character.Equipment[8].Item.Name.ToString())));
+            GlovesName.Add(new BindingListStringItem("Gloves : " + (_character.Equipment[EquipmentIndex.Gloves].Item == null ? "None" : _character.Equipment[EquipmentIndex.Gloves].Item.Name.ToString())));
             Boots.Clear();
-            Boots.Add(new CharacterEquipmentItemVM(_character.Equipment[7].Item));
+            Boots.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Leg].Item));
             BootsName = new MBBindingList<BindingListStringItem>();
-            BootsName.Add(new BindingListStringItem("Boots : " + (_character.Equipment[7].Item == null ? "None" : _character.Equipment[7].Item.Name.ToString())));
+            BootsName.Add(new BindingListStringItem("Boots : " + (_character.Equipment[EquipmentIndex.Leg].Item == null ? "None" : _character.Equipment[EquipmentIndex.Leg].Item.Name.ToString())));
             Mount.Clear();
-            Mount.Add(new CharacterEquipmentItemVM(_character.Equipment[10].Item));
+            Mount.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.Horse].Item));
             MountName = new MBBindingList<BindingListStringItem>();
-            MountName.Add(new BindingListStringItem("Mount : " + (_character.Equipment[10].Item == null ? "None" : _character.Equipment[10].Item.Name.ToString())));
+            MountName.Add(new BindingListStringItem("Mount : " + (_character.Equipment[EquipmentIndex.Horse].Item == null ? "None" : _character.Equipment[EquipmentIndex.Horse].Item.Name.ToString())));
             Harness.Clear();
-            Harness.Add(new CharacterEquipmentItemVM(_character.Equipment[11].Item));
+            Harness.Add(new CharacterEquipmentItemVM(_character.Equipment[EquipmentIndex.HorseHarness].Item));
             HarnessName = new MBBindingList<BindingListStringItem>();
-            HarnessName.Add(new BindingListStringItem("Harness: " + (_character.Equipment[11].Item == null ? "None" : _character.Equipment[11].Item.Name.ToString())));
+            HarnessName.Add(new BindingListStringItem("Harness: " + (_character.Equipment[EquipmentIndex.HorseHarness].Item == null ? "None" : _character.Equipment[EquipmentIndex.HorseHarness].Item.Name.ToString())));
             GenderString = new MBBindingList<BindingListStringItem>();
             GenderString.Add(new BindingListStringItem("Gender : " + ((_character.IsFemale) ? "Female" : "Male")));
             CultureString = new MBBindingList<BindingListStringItem>();
@@ -882,10 +862,10 @@ namespace BetterPlayerKingdom
             // The private _currentMode field is set by reflection so the party screen runs in
             // TroopsManage mode. If the field is renamed, the lookup returns null and the set is
             // skipped with no error.
-            FieldInfo currentMode = PartyScreenManager.Instance.GetType().GetField("_currentMode", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (currentMode != null)
+            FieldInfo currentModeField = PartyScreenManager.Instance.GetType().GetField("_currentMode", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (currentModeField != null)
             {
-                currentMode.SetValue(PartyScreenManager.Instance, PartyScreenMode.TroopsManage);
+                currentModeField.SetValue(PartyScreenManager.Instance, PartyScreenMode.TroopsManage);
             }
 
             // A fresh roster and a zeroed counter are made for each opening, so promotions from an
@@ -896,7 +876,7 @@ namespace BetterPlayerKingdom
             // Upgrades is the left roster, so soldiers moved to the left side pile up there and
             // become the men promoted in ManageDone. The right roster is a throwaway dummy, and
             // MainParty supplies the troops on offer.
-            partyScreenLogic.Initialize(Upgrades, TroopRoster.CreateDummyTroopRoster(), MobileParty.MainParty, true, new TextObject("Promote", null), 0, new PartyPresentationDoneButtonDelegate(this.ManageDone), new TextObject("Promote to royal guards", null), false, false);
+            partyScreenLogic.Initialize(Upgrades, TroopRoster.CreateDummyTroopRoster(), MobileParty.MainParty, true, new TextObject("Promote", null), 0, ManageDone, new TextObject("Promote to royal guards", null), false, false);
             // Members on both sides can be moved, while prisoners cannot.
             // TroopTransferableDelegate narrows this further, to which members may move.
             partyScreenLogic.InitializeTrade(PartyScreenLogic.TransferState.Transferable, PartyScreenLogic.TransferState.Transferable, PartyScreenLogic.TransferState.NotTransferable);
@@ -907,10 +887,10 @@ namespace BetterPlayerKingdom
             // The screen manager's private logic is replaced with this one before the state is
             // pushed, so the manager works on the promotion logic and not a leftover one. This
             // step is skipped without notice if the field is missing.
-            FieldInfo partyScreenLogicInstance = PartyScreenManager.Instance.GetType().GetField("_partyScreenLogic", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (partyScreenLogicInstance != null)
+            FieldInfo partyScreenLogicField = PartyScreenManager.Instance.GetType().GetField("_partyScreenLogic", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (partyScreenLogicField != null)
             {
-                partyScreenLogicInstance.SetValue(PartyScreenManager.Instance, partyScreenLogic);
+                partyScreenLogicField.SetValue(PartyScreenManager.Instance, partyScreenLogic);
             }
             Game.Current.GameStateManager.PushState(partyState, 0);
 
@@ -918,18 +898,17 @@ namespace BetterPlayerKingdom
         private void PartyScreenUpdate(PartyScreenLogic.PartyCommand command)
         {
             // SetPartyGoldChangeAmount is non-public and is reached by reflection. If the method
-            // is not found, dynMethod is null and the Invoke below throws on every update.
-            var dynMethod = typeof(PartyScreenLogic).GetMethod("SetPartyGoldChangeAmount", BindingFlags.Instance | BindingFlags.NonPublic);
+            // is not found, setGoldChangeAmount is null and the Invoke below throws on every update.
+            var setGoldChangeAmount = typeof(PartyScreenLogic).GetMethod("SetPartyGoldChangeAmount", BindingFlags.Instance | BindingFlags.NonPublic);
             // This is a difference against the previous count, not the total, so _troop_count_old
             // must start at 0 together with a fresh Upgrades roster, or the first update bills the
             // wrong number of men.
-            int mannAbgang = Upgrades.TotalManCount - _troop_count_old;
+            int newlyPromoted = Upgrades.TotalManCount - _troop_count_old;
             _troop_count_old = Upgrades.TotalManCount;
             // Each promote-screen update bills the change in promoted head count since the last
-            // call. Example: the roster goes from 2 to 5 men, so mannAbgang is 3 and the gold
+            // call. Example: the roster goes from 2 to 5 men, so newlyPromoted is 3 and the gold
             // change drops by 3000; moving one back gives -1 and refunds 1000.
-            dynMethod.Invoke(partyScreenLogic, new object[] { partyScreenLogic.CurrentData.PartyGoldChangeAmount - 1000 * mannAbgang });
-            return;
+            setGoldChangeAmount.Invoke(partyScreenLogic, new object[] { partyScreenLogic.CurrentData.PartyGoldChangeAmount - 1000 * newlyPromoted });
         }
         /// <summary>
         /// Decides which soldiers the promote screen lets the player move. Heroes and prisoners can
@@ -957,11 +936,11 @@ namespace BetterPlayerKingdom
         /// Runs when the promote screen is confirmed. Returning false keeps the screen open, and
         /// returning true accepts the transfer.
         /// </summary>
-        private bool ManageDone(TroopRoster leftMemberRoster, TroopRoster leftPrisonRoster, TroopRoster rightMemberRoster, TroopRoster rightPrisonRoster, FlattenedTroopRoster takenPrisonerRoster, FlattenedTroopRoster releasedPrisonerRoster, bool isForced, List<MobileParty> leftParties, List<MobileParty> rigthParties)
+        private bool ManageDone(TroopRoster leftMemberRoster, TroopRoster leftPrisonRoster, TroopRoster rightMemberRoster, TroopRoster rightPrisonRoster, FlattenedTroopRoster takenPrisonerRoster, FlattenedTroopRoster releasedPrisonerRoster, bool isForced, List<MobileParty> leftParties, List<MobileParty> rightParties)
         {
             // The count is read from the left roster, which holds the soldiers chosen for
             // promotion.
-            int mann = leftMemberRoster.TotalManCount;
+            int promoted = leftMemberRoster.TotalManCount;
             // PartyGoldChangeAmount falls by 1000 for each man promoted, so the cost is its opposite.
             // If the cost is more than the hero's gold, the promotion is refused and nothing is added.
             if (-partyScreenLogic.CurrentData.PartyGoldChangeAmount > Hero.MainHero.Gold)
@@ -971,7 +950,7 @@ namespace BetterPlayerKingdom
             }
             // Each chosen soldier becomes one guard of the _knight_placeholder type in the main
             // party.
-            MobileParty.MainParty.MemberRoster.AddToCounts(Game.Current.ObjectManager.GetObject<CharacterObject>("_knight_placeholder"), mann);
+            MobileParty.MainParty.MemberRoster.AddToCounts(Game.Current.ObjectManager.GetObject<CharacterObject>("_knight_placeholder"), promoted);
             // The designer layer is closed once the promotion has been accepted.
             CustomKnightsBehavior.DeleteVMLayer();
             return true;
