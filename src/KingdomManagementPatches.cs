@@ -54,19 +54,19 @@ namespace BetterPlayerKingdom
     {
         static bool Prefix(KingdomSettlementVM __instance)
         {
-            var settlementInstance = __instance.GetType();
-            var target = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+            var settlementVMType = __instance.GetType();
+            var flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
             // The selected settlement is held in a non-public field of the view model, so it is
             // read through reflection.
-            var _currentSelectedSettlement = settlementInstance.GetField("_currentSelectedSettlement", target).GetValue(__instance) as KingdomSettlementItemVM;
+            var selectedSettlement = settlementVMType.GetField("_currentSelectedSettlement", flags).GetValue(__instance) as KingdomSettlementItemVM;
 
             // As ruler, any fief not owned by the player's clan is taken at once without an
             // election.
-            if (Hero.MainHero.Clan.Kingdom.Leader == Hero.MainHero && _currentSelectedSettlement.Settlement.OwnerClan != Hero.MainHero.Clan)
+            if (Hero.MainHero.Clan.Kingdom.Leader == Hero.MainHero && selectedSettlement.Settlement.OwnerClan != Hero.MainHero.Clan)
             {
                 // Annex automatically if I'm king and want a vassal territory
-                ChangeOwnerOfSettlementAction.ApplyByKingDecision(Hero.MainHero, _currentSelectedSettlement.Settlement);
+                ChangeOwnerOfSettlementAction.ApplyByKingDecision(Hero.MainHero, selectedSettlement.Settlement);
                 Hero.MainHero.Clan.Influence -= __instance.AnnexCost;
                 __instance.RefreshSettlementList();
                 __instance.RefreshValues();
@@ -74,15 +74,15 @@ namespace BetterPlayerKingdom
             }
 
             // if you own the settlement and are holding down a shift key, create a new vassal for the territory
-            if (_currentSelectedSettlement.Settlement.OwnerClan == Hero.MainHero.Clan)
+            if (selectedSettlement.Settlement.OwnerClan == Hero.MainHero.Clan)
             {
                 // Either Shift key held while pressing annex on one of the player's own fiefs
                 // opens the vassal creation prompt instead of the usual action.
                 if (Input.IsDown(InputKey.LeftShift) || Input.IsDown(InputKey.RightShift))
                 {
-                    InformationManager.ShowInquiry(new InquiryData("Create a new vassal", "They will be given " + _currentSelectedSettlement.Settlement.Name, true, true, "Yes", "No", () =>
+                    InformationManager.ShowInquiry(new InquiryData("Create a new vassal", "They will be given " + selectedSettlement.Settlement.Name, true, true, "Yes", "No", () =>
                     {
-                        createNewVassal(_currentSelectedSettlement.Settlement);
+                        createNewVassal(selectedSettlement.Settlement);
                         __instance.RefreshSettlementList();
                         __instance.RefreshValues();
                     }, () =>
@@ -102,31 +102,31 @@ namespace BetterPlayerKingdom
         public static Hero createVassalHero(CultureObject culture, Settlement homeSettlement, Clan clan, bool isFemale, int ageMin, int ageMax, bool isLeader = false)
         {
             // Get templates for the given settlements culture
-            List<CharacterObject> emperorTemplates = new List<CharacterObject>();
+            List<CharacterObject> lordTemplates = new List<CharacterObject>();
             // Only lord templates of the settlement's culture are candidates. An empty list leaves
             // Next(0, 0) returning 0, and indexing the empty list then throws.
-            foreach (CharacterObject emperor in CharacterObject.Templates.Where(x => x.Occupation == Occupation.Lord).ToList())
+            foreach (CharacterObject template in CharacterObject.Templates.Where(x => x.Occupation == Occupation.Lord).ToList())
             {
-                if (emperor.Culture == culture)
+                if (template.Culture == culture)
                 {
-                    emperorTemplates.Add(emperor);
+                    lordTemplates.Add(template);
                 }
             }
 
             // Make Hero from this template and stats
-            CharacterObject characterObject = emperorTemplates[new Random().Next(0, emperorTemplates.Count)];
+            CharacterObject characterObject = lordTemplates[new Random().Next(0, lordTemplates.Count)];
             // The shared template takes the chosen sex only while the hero is created from it.
             var templateIsFemale = characterObject.IsFemale;
             characterObject.IsFemale = isFemale;
             // Age is drawn from ageMin up to ageMax - 1, so 30 to 35 yields 30 to 34. The hero is
             // created under the player's clan and moved to the new clan further down.
-            var family = HeroCreator.CreateSpecialHero(characterObject, homeSettlement, null, Hero.MainHero.Clan, new Random().Next(ageMin, ageMax));
+            var vassalHero = HeroCreator.CreateSpecialHero(characterObject, homeSettlement, null, Hero.MainHero.Clan, new Random().Next(ageMin, ageMax));
             characterObject.IsFemale = templateIsFemale;
-            family.ChangeState(Hero.CharacterStates.Active);
+            vassalHero.ChangeState(Hero.CharacterStates.Active);
 
             // Apply traits
             var campaignCreationBehavior = new HeroCreationCampaignBehavior();
-            campaignCreationBehavior.DeriveSkillsFromTraits(family, characterObject);
+            campaignCreationBehavior.DeriveSkillsFromTraits(vassalHero, characterObject);
 
             // Get and apply template equipment
             var equipment = new List<Equipment>();
@@ -139,33 +139,33 @@ namespace BetterPlayerKingdom
                     if (GetEquipmentTotalArmourValue(hero.CharacterObject.Equipment) >= 100) equipment.Add(hero.CharacterObject.Equipment);
                 }
             }
-            family.Clan = clan;
-            family.CharacterObject.Equipment.FillFrom(equipment[new Random().Next(0, equipment.Count)]);
+            vassalHero.Clan = clan;
+            vassalHero.CharacterObject.Equipment.FillFrom(equipment[new Random().Next(0, equipment.Count)]);
 
             // Finalize
-            family.IsNoble = true;
+            vassalHero.IsNoble = true;
             if (isLeader)
             {
-                clan.SetLeader(family);
+                clan.SetLeader(vassalHero);
                 // The leader's starting gold grows with clan tier, so tier 4 gives 100000 on top
                 // of the 5000 every created hero gets.
                 clan.Leader.Gold += 25000 * clan.Tier;
             }
-            family.Gold += 5000;
-            return family;
+            vassalHero.Gold += 5000;
+            return vassalHero;
         }
 
         public static int GetEquipmentTotalArmourValue(Equipment equipment)
         {
             // Each armour sum is truncated to an int before being added, so fractional parts are
             // dropped one slot at a time.
-            var i = 0;
-            i += (int)equipment.GetHeadArmorSum();
-            i += (int)equipment.GetHumanBodyArmorSum();
-            i += (int)equipment.GetHorseArmorSum();
-            i += (int)equipment.GetLegArmorSum();
-            i += (int)equipment.GetArmArmorSum();
-            return i;
+            var total = 0;
+            total += (int)equipment.GetHeadArmorSum();
+            total += (int)equipment.GetHumanBodyArmorSum();
+            total += (int)equipment.GetHorseArmorSum();
+            total += (int)equipment.GetLegArmorSum();
+            total += (int)equipment.GetArmArmorSum();
+            return total;
         }
 
         public static void AddChildren(Hero father, Hero mother)
@@ -186,9 +186,7 @@ namespace BetterPlayerKingdom
                 if (!HasChildAtAge(mother, age))
                 {
                     bool isFemale = new Random().Next(0, 100) < 100f * Campaign.Current.Models.PregnancyModel.DeliveringFemaleOffspringProbability;
-                    CharacterObject characterObject = isFemale ? mother.Culture.Townswoman : mother.Culture.Townsman;
-
-                    // Make Child Hero from this template and stats
+                    // Make Child Hero
                     Hero child = createVassalHero(mother.Culture, mother.HomeSettlement, mother.Clan, isFemale, age, age + 1);
                     child.CharacterObject.Equipment.FillFrom(isFemale ? mother.CharacterObject.Equipment : father.CharacterObject.Equipment);
                     child.Mother = mother;
@@ -262,7 +260,7 @@ namespace BetterPlayerKingdom
             }
 
             // Create Vassal Lord
-            var vassal = createVassalHero(culture, settlement, clan, new Random().Next(0, 2) == 0 ? true : false, 30, 35, true);
+            var vassal = createVassalHero(culture, settlement, clan, new Random().Next(0, 2) == 0, 30, 35, true);
             // The spouse is of the other sex and within two years of the leader's age. Because the
             // upper bound is exclusive, the spouse is never the full two years older.
             var vassalSpouse = createVassalHero(culture, settlement, clan, !vassal.IsFemale, (int)vassal.Age - 2, (int)vassal.Age + 2);
@@ -271,7 +269,7 @@ namespace BetterPlayerKingdom
 
             // Create non lord children for settlements larger than towns
             // This is way more Children than needed.
-            var children = (int)Math.Floor((double)(settlement.Town.Prosperity / 1500));
+            var children = (int)Math.Floor(settlement.Town.Prosperity / 1500);
 
             if (settlement.IsTown && children > 0)
             {
@@ -282,8 +280,8 @@ namespace BetterPlayerKingdom
                 // children. Their death day is set between 420 and 839 days in the past.
                 grandFather.ChangeState(Hero.CharacterStates.Dead);
                 grandMother.ChangeState(Hero.CharacterStates.Dead);
-                grandFather.DeathDay = CampaignTime.DaysFromNow((float)new Random().Next(-840, -420));
-                grandMother.DeathDay = CampaignTime.DaysFromNow((float)new Random().Next(-840, -420));
+                grandFather.DeathDay = CampaignTime.DaysFromNow(new Random().Next(-840, -420));
+                grandMother.DeathDay = CampaignTime.DaysFromNow(new Random().Next(-840, -420));
                 clan.Leader.Father = grandFather;
                 clan.Leader.Mother = grandMother;
 
@@ -292,14 +290,14 @@ namespace BetterPlayerKingdom
                     // grandkids
                     if (children > 1 && new Random().Next(0, 2) == 0)
                     {
-                        var family = createVassalHero(culture, settlement, clan, false, 20, 30);
-                        var spouse = createVassalHero(culture, settlement, clan, true, (int)family.Age - 2, (int)family.Age + 2);
-                        MarriageAction.Apply(family, spouse, true);
-                        AddChildren(family, spouse);
+                        var husband = createVassalHero(culture, settlement, clan, false, 20, 30);
+                        var spouse = createVassalHero(culture, settlement, clan, true, (int)husband.Age - 2, (int)husband.Age + 2);
+                        MarriageAction.Apply(husband, spouse, true);
+                        AddChildren(husband, spouse);
 
                         // Only one partner of each couple becomes the grandparents' child, so the
                         // other stays an in-law.
-                        var notLord = new Random().Next(0, 2) == 0 ? family : spouse;
+                        var notLord = new Random().Next(0, 2) == 0 ? husband : spouse;
                         notLord.Father = grandFather;
                         notLord.Mother = grandMother;
                         children -= 2;
@@ -308,7 +306,7 @@ namespace BetterPlayerKingdom
                     // child
                     else
                     {
-                        var child = createVassalHero(culture, settlement, clan, new Random().Next(0, 2) == 0 ? true : false, 20, 30);
+                        var child = createVassalHero(culture, settlement, clan, new Random().Next(0, 2) == 0, 20, 30);
                         child.Father = grandFather;
                         child.Mother = grandMother;
                         children--;
@@ -377,36 +375,36 @@ namespace BetterPlayerKingdom
             if (Hero.MainHero.Clan.Kingdom.Leader == Hero.MainHero)
             {
                 // Pull Settlement Count from a static postfix when the clan is selected.
-                var _currentSelectedClan = AlwaysExpelPatch2.SelectedClan;
+                var selectedClan = AlwaysExpelPatch2.SelectedClan;
                 // Towns weigh 2 and castles 1. For example, two towns and a castle give 5, which
                 // means +50 relation with the leader if fiefs are kept and -50 if they are taken.
-                var SettlementValue = 0;
-                foreach (Settlement Settlement in _currentSelectedClan.Settlements)
+                var settlementValue = 0;
+                foreach (Settlement settlement in selectedClan.Settlements)
                 {
-                    if (Settlement.IsTown)
+                    if (settlement.IsTown)
                     {
-                        SettlementValue += 2;
+                        settlementValue += 2;
                     }
-                    else if (Settlement.IsCastle)
+                    else if (settlement.IsCastle)
                     {
-                        SettlementValue += 1;
+                        settlementValue += 1;
                     }
                 }
 
-                InformationManager.ShowInquiry(new InquiryData("Expel Clan", "Should the " + _currentSelectedClan.Name + " be allowed to keep their fiefs", true, true, "Yes", "No", () =>
+                InformationManager.ShowInquiry(new InquiryData("Expel Clan", "Should the " + selectedClan.Name + " be allowed to keep their fiefs", true, true, "Yes", "No", () =>
                 {
                     // Passing false lets the clan leave with its fiefs. Passing true in the No
                     // branch makes it leave without them.
-                    _currentSelectedClan.ClanLeaveKingdom(false);
+                    selectedClan.ClanLeaveKingdom(false);
                     Hero.MainHero.Clan.Influence -= __instance.ExpelCost;
-                    ChangeRelationAction.ApplyPlayerRelation(_currentSelectedClan.Leader, (10 * SettlementValue), true, true);
+                    ChangeRelationAction.ApplyPlayerRelation(selectedClan.Leader, (10 * settlementValue), true, true);
                     __instance.RefreshClan();
                     __instance.RefreshValues();
                 }, () =>
                 {
-                    _currentSelectedClan.ClanLeaveKingdom(true);
+                    selectedClan.ClanLeaveKingdom(true);
                     Hero.MainHero.Clan.Influence -= __instance.ExpelCost;
-                    ChangeRelationAction.ApplyPlayerRelation(_currentSelectedClan.Leader, (-10 * SettlementValue), true, true);
+                    ChangeRelationAction.ApplyPlayerRelation(selectedClan.Leader, (-10 * settlementValue), true, true);
                     __instance.RefreshClan();
                     __instance.RefreshValues();
                 }, ""), true);
@@ -438,12 +436,12 @@ namespace BetterPlayerKingdom
     {
         static bool Prefix(DecisionOutcome candidateOutcome, ref float __result)
         {
-            var instance = candidateOutcome.GetType();
-            var target = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+            var outcomeType = candidateOutcome.GetType();
+            var flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
             // The outcome's clan is read through reflection on a field named "Clan". It is cast
             // directly, so this relies on every outcome passed here having that field.
-            var clanField = instance.GetField("Clan", target);
+            var clanField = outcomeType.GetField("Clan", flags);
             var clan = (Clan)clanField.GetValue(candidateOutcome);
 
             // if outcome includes the player and the kingdom is owned by the player
@@ -547,8 +545,8 @@ namespace BetterPlayerKingdom
             BannerEditor.ClanBannerEditorState state = new BannerEditor.ClanBannerEditorState(hero.CharacterObject, clan);
             // The listener, when there is one, is told about the new state before it is pushed.
             if (Game.Current.GameStateManager.GameStateManagerListener != null)
-                Game.Current.GameStateManager.GameStateManagerListener.OnCreateState((GameState)state);
-            Game.Current.GameStateManager.PushState((GameState)state);
+                Game.Current.GameStateManager.GameStateManagerListener.OnCreateState(state);
+            Game.Current.GameStateManager.PushState(state);
         }
 
         internal class ClanBannerEditorState : GameState
