@@ -47,7 +47,7 @@ namespace BetterPlayerKingdom
         {
             var culture = companion.Culture;
             // The clan id is a random number rendered as a string.
-            var newvassal = Clan.CreateClan(new Random().Next(0, Int32.MaxValue).ToString());
+            var vassalClan = Clan.CreateClan(new Random().Next(0, Int32.MaxValue).ToString());
 
             // The new clan's banner is built from the player clan's banner colours; BannerEditor
             // edits it afterwards.
@@ -74,26 +74,26 @@ namespace BetterPlayerKingdom
                 }
                 name = new TextObject("dey "+townNames[new Random().Next(0, townNames.Count)]);
             }
-            newvassal.InitializeClan(name, name, culture, banner);
+            vassalClan.InitializeClan(name, name, culture, banner);
 
             // The tier is written through reflection on the private "_tier" field; if that field
             // is not found, the tier stays unchanged while parties are still created for tier 1.
-            var tierField = newvassal.GetType().GetField("_tier", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            var tierField = vassalClan.GetType().GetField("_tier", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
 
             var tier = 1;
 
             if (tierField != null)
-                tierField.SetValue(newvassal, tier);
+                tierField.SetValue(vassalClan, tier);
 
             // The hero has to lead the new clan before it joins the kingdom and gets parties.
-            var companionLord = MakeNoble(companion, newvassal);
+            var companionLord = MakeNoble(companion, vassalClan);
             ChangeRelationAction.ApplyPlayerRelation(companionLord, 40, true, true);
 
-            ChangeKingdomAction.ApplyByJoinToKingdom(newvassal, MainHero.Clan.Kingdom, false);
+            ChangeKingdomAction.ApplyByJoinToKingdom(vassalClan, MainHero.Clan.Kingdom, false);
 
-            AnnexFiefPatch.createParties(newvassal, tier);
-            AnnexFiefPatch.nameClan(newvassal);
-            BannerEditor.EditBanner(newvassal, companionLord);
+            AnnexFiefPatch.createParties(vassalClan, tier);
+            AnnexFiefPatch.nameClan(vassalClan);
+            BannerEditor.EditBanner(vassalClan, companionLord);
 
         }
 
@@ -115,7 +115,7 @@ namespace BetterPlayerKingdom
         {
             // The battle equipment is captured before firing the companion, then copied back onto
             // the character after the change of occupation.
-            var equipment = hero.BattleEquipment as Equipment;
+            var equipment = hero.BattleEquipment;
             // Gives the hero a last-seen place, its home settlement, if none is set yet.
             if (hero.LastSeenPlace == null)
             {
@@ -123,23 +123,23 @@ namespace BetterPlayerKingdom
                 hero.SyncLastSeenInformation();
             }
             RemoveCompanionAction.ApplyByFire(MainHero.Clan, hero);
-            var fieldInfo = hero.CharacterObject.GetType().GetField("_originCharacter", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            var originCharacterField = hero.CharacterObject.GetType().GetField("_originCharacter", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
             // Occupation is set through reflection, on the assumption that its setter cannot be
             // reached directly.
-            var prop = hero.GetType().GetProperty("Occupation", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static);
+            var occupationProperty = hero.GetType().GetProperty("Occupation", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static);
             
-            prop.SetValue(hero, Occupation.Lord);
+            occupationProperty.SetValue(hero, Occupation.Lord);
             // Uses whichever origin-character field exists on CharacterObject, assigning the
             // player's character or its string id.
-            if (null != fieldInfo)
+            if (null != originCharacterField)
             {
-                fieldInfo.SetValue(hero.CharacterObject, CharacterObject.PlayerCharacter);
+                originCharacterField.SetValue(hero.CharacterObject, CharacterObject.PlayerCharacter);
             } else
             {
-                var fieldInfo2 = hero.CharacterObject.GetType().GetField("_originCharacterStringId", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-                if (null != fieldInfo2)
+                var originCharacterStringIdField = hero.CharacterObject.GetType().GetField("_originCharacterStringId", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                if (null != originCharacterStringIdField)
                 {
-                    fieldInfo2.SetValue(hero.CharacterObject, CharacterObject.PlayerCharacter.StringId);
+                    originCharacterStringIdField.SetValue(hero.CharacterObject, CharacterObject.PlayerCharacter.StringId);
                 }
             }
             hero.Clan = clan;
